@@ -159,6 +159,7 @@ namespace CyleVel.Admin
             {
                 Alignment = DataGridViewContentAlignment.MiddleLeft,
                 BackColor = Color.White,
+                Font = new Font("Segoe UI", 9F),
                 ForeColor = Color.Black,
                 SelectionBackColor = Color.AliceBlue,
                 SelectionForeColor = Color.Black,

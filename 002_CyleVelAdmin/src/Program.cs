@@ -10,6 +10,9 @@ internal static class Program
         // Initialize all application-level global settings (theme, high DPI, etc.)
         ApplicationConfiguration.Initialize();
 
+        // PDFsharp asks this resolver only for a font the machine lacks, such as Segoe UI off Windows.
+        PdfSharp.Fonts.GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
+
         // The Global\ prefix makes the mutex visible across all sessions, so a second session is
         // refused too.
         using var singleInstanceMutex = new Mutex(true, MutexName, out bool createdNew);

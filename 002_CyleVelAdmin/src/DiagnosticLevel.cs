@@ -1,0 +1,9 @@
+namespace CyleVel.Admin;
+
+internal enum DiagnosticLevel
+{
+    Information,
+    Success,
+    Warning,
+    Error
+}

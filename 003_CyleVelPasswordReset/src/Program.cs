@@ -1,0 +1,12 @@
+namespace CyleVel.PasswordReset;
+
+internal static class Program
+{
+    [STAThread]
+    static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new PasswordResetForm());
+    }
+}
