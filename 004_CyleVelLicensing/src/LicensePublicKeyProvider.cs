@@ -1,7 +1,8 @@
 namespace CyleVel.Licensing;
 
 /// <summary>
-/// The product's licence-signing public key. Its private half is kept by the vendor only.
+/// The public half of the key that signs the product's licences; the private half is not part of
+/// this code base.
 /// </summary>
 public static class LicensePublicKeyProvider
 {

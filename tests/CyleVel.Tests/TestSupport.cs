@@ -28,6 +28,8 @@ public abstract class SharedStateTest : IDisposable
 
     private readonly bool companyKeyExisted;
 
+    private readonly bool gplDirectoryExisted = Directory.Exists(Path.GetDirectoryName(DataDirectory));
+
     protected SharedStateTest()
     {
         if (Directory.Exists(BackupDirectory))
@@ -68,6 +70,10 @@ public abstract class SharedStateTest : IDisposable
         if (Directory.Exists(BackupDirectory))
         {
             Directory.Move(BackupDirectory, DataDirectory);
+        }
+        else if (!gplDirectoryExisted && Directory.Exists(Path.GetDirectoryName(DataDirectory)))
+        {
+            Directory.Delete(Path.GetDirectoryName(DataDirectory)!);
         }
 
         Registry.LocalMachine.DeleteSubKeyTree(companyKeyExisted ? SecurityKeyPath : CompanyKeyPath, false);
@@ -218,6 +224,7 @@ public static class Ui
         });
 
         thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
         thread.Start();
 
         Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "The window did not finish in time.");
