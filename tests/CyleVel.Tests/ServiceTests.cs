@@ -244,14 +244,14 @@ public class ServiceTests : SharedStateTest
     private static DateTimeOffset LocalTime(string text) =>
         new(DateTime.SpecifyKind(DateTime.ParseExact(text, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture), DateTimeKind.Local));
 
-    internal static string PrintTicket(int copies) =>
+    private static string PrintTicket(int copies) =>
         "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
         "<psf:PrintTicket xmlns:psf=\"http://schemas.microsoft.com/windows/2003/08/printing/printschemaframework\" " +
         "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" version=\"1\">" +
         $"<psf:ParameterInit name=\"psk:JobCopiesAllDocuments\"><psf:Value xsi:type=\"xsd:integer\">{copies}</psf:Value></psf:ParameterInit>" +
         "</psf:PrintTicket>";
 
-    internal static byte[] XpsPackage(string printTicket)
+    private static byte[] XpsPackage(string printTicket)
     {
         using var stream = new MemoryStream();
 

@@ -24,11 +24,13 @@ public abstract class SharedStateTest : IDisposable
 
     private static readonly string BackupDirectory = DataDirectory + ".before-tests";
 
+    private static readonly string GplDirectory = Path.GetDirectoryName(DataDirectory)!;
+
     private readonly Dictionary<string, object>? savedRegistryValues;
 
     private readonly bool companyKeyExisted;
 
-    private readonly bool gplDirectoryExisted = Directory.Exists(Path.GetDirectoryName(DataDirectory));
+    private readonly bool gplDirectoryExisted = Directory.Exists(GplDirectory);
 
     protected SharedStateTest()
     {
@@ -71,9 +73,9 @@ public abstract class SharedStateTest : IDisposable
         {
             Directory.Move(BackupDirectory, DataDirectory);
         }
-        else if (!gplDirectoryExisted && Directory.Exists(Path.GetDirectoryName(DataDirectory)))
+        else if (!gplDirectoryExisted && Directory.Exists(GplDirectory))
         {
-            Directory.Delete(Path.GetDirectoryName(DataDirectory)!);
+            Directory.Delete(GplDirectory);
         }
 
         Registry.LocalMachine.DeleteSubKeyTree(companyKeyExisted ? SecurityKeyPath : CompanyKeyPath, false);
