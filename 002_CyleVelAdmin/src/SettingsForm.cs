@@ -475,6 +475,7 @@ namespace CyleVel.Admin
             // 
             // SettingsForm
             // 
+            Font = new System.Drawing.Font("Segoe UI", 9F);
             AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
             AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             ClientSize = new System.Drawing.Size(504, 381);
