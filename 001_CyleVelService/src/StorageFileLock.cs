@@ -58,11 +58,16 @@ internal static class StorageFileLock
                 return;
             }
 
-            releasedContext.ReferenceCount--;
-
-            if (releasedContext.ReferenceCount > 0)
+            // Flows that inherited the context may acquire and release it at the same time, so the
+            // count changes only under the context's lock.
+            lock (releasedContext)
             {
-                return;
+                releasedContext.ReferenceCount--;
+
+                if (releasedContext.ReferenceCount > 0)
+                {
+                    return;
+                }
             }
 
             // Clearing the flow value before closing the stream makes a later Acquire open the
@@ -79,14 +84,21 @@ internal static class StorageFileLock
         CancellationToken cancellationToken = default)
     {
         // Reentrant: a caller that already holds the lock in this async flow only increments the
-        // count and never waits on itself.
+        // count and never waits on itself. A context whose count already fell to zero was released
+        // and its stream closed, so a flow that inherited it opens the file again below.
         LockContext? existingContext = CurrentContext.Value;
 
         if (existingContext is not null)
         {
-            existingContext.ReferenceCount++;
+            lock (existingContext)
+            {
+                if (existingContext.ReferenceCount > 0)
+                {
+                    existingContext.ReferenceCount++;
 
-            return new LockReleaser(existingContext);
+                    return new LockReleaser(existingContext);
+                }
+            }
         }
 
         Directory.CreateDirectory(

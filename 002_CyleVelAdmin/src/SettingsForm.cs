@@ -194,6 +194,10 @@ namespace CyleVel.Admin
             }
             catch (System.Exception ex)
             {
+                // Some fields may still hold the designer's placeholders, and saving them would
+                // overwrite the stored profile.
+                btnSave.Enabled = false;
+
                 System.Windows.Forms.MessageBox.Show(
                     "No se pudo cargar la configuración de CyleVel.\n\n" +
                     ex.Message,

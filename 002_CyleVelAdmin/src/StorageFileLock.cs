@@ -39,11 +39,16 @@ internal static class StorageFileLock
                 return;
             }
 
-            current.ReferenceCount--;
-
-            if (current.ReferenceCount > 0)
+            // Flows that inherited the context may acquire and release it at the same time, so the
+            // count changes only under the context's lock.
+            lock (current)
             {
-                return;
+                current.ReferenceCount--;
+
+                if (current.ReferenceCount > 0)
+                {
+                    return;
+                }
             }
 
             // The slot is cleared before the stream is closed, so a later Acquire in this flow
@@ -73,11 +78,18 @@ internal static class StorageFileLock
         LockContext? current = CurrentContext.Value;
 
         // A nested Acquire reuses the open stream and only raises the count; each releaser must be
-        // disposed once.
+        // disposed once. A context whose count already fell to zero was released and its stream
+        // closed, so a flow that inherited it opens the file again below.
         if (current is not null)
         {
-            current.ReferenceCount++;
-            return new LockReleaser(current);
+            lock (current)
+            {
+                if (current.ReferenceCount > 0)
+                {
+                    current.ReferenceCount++;
+                    return new LockReleaser(current);
+                }
+            }
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(LockFilePath)!);

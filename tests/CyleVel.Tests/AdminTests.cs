@@ -138,6 +138,83 @@ public class AdminTests : SharedStateTest
         UserLimiterProfile saved = storage.LoadUserProfile(ana);
         Assert.Equal((true, 50L, 5L, ResetPeriod.Weekly, true), (saved.Config.IsEnabled, saved.Config.MaxPages, saved.State.UsedPages, saved.Config.ResetPeriod, saved.Config.BlockWhenPageCountUnknown));
         Assert.Equal(2, opened.Count);
+
+        // A store that could not be read when the form opened is never overwritten by the form's
+        // placeholder values, even once it reads again.
+        string profilesPath = Path.Combine(DataDirectory, "profiles.dat");
+        byte[] readable = File.ReadAllBytes(profilesPath);
+        File.WriteAllText(profilesPath, "dañado");
+        File.WriteAllText(Path.Combine(DataDirectory, "profiles.backup.dat"), "dañado");
+
+        opened = Ui.Run(() =>
+        {
+            using var form = Ui.Show(new SettingsForm(ana.UserKey, ana.UserName));
+            File.WriteAllBytes(profilesPath, readable);
+            Ui.Find<Button>(form, "btnSave").PerformClick();
+        });
+
+        Assert.Equal(["MessageBoxForm: CyleVel"], opened);
+        Assert.Equal(50L, storage.LoadUserProfile(ana).Config.MaxPages);
+    }
+
+    /// <summary>
+    /// Both programs' storage lock: nested acquisitions from parallel flows keep the file locked
+    /// until the holder lets go, and a flow that inherited a lock released since then takes the
+    /// file again instead of going on without it.
+    /// </summary>
+    [Fact]
+    public void StorageLockStaysExclusiveForParallelAndInheritingFlows()
+    {
+        string lockPath = Path.Combine(DataDirectory, "storage.lock");
+
+        bool LockIsFree()
+        {
+            try
+            {
+                using (new FileStream(lockPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                    return true;
+                }
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
+        foreach (Func<IDisposable> acquire in new Func<IDisposable>[] { () => CyleVel.Admin.StorageFileLock.Acquire(), () => CyleVel.Service.StorageFileLock.Acquire() })
+        {
+            var released = new ManualResetEventSlim();
+            Task inheriting;
+
+            using (acquire())
+            {
+                Parallel.For(0, 8, _ =>
+                {
+                    for (int round = 0; round < 20000; round++)
+                    {
+                        acquire().Dispose();
+                    }
+                });
+
+                Assert.False(LockIsFree());
+
+                inheriting = Task.Run(() =>
+                {
+                    released.Wait();
+
+                    using (acquire())
+                    {
+                        Assert.False(LockIsFree());
+                    }
+                });
+            }
+
+            Assert.True(LockIsFree());
+            released.Set();
+            inheriting.Wait();
+            Assert.True(LockIsFree());
+        }
     }
 
     [Fact]
