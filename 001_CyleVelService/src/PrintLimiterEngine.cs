@@ -122,13 +122,17 @@ public class PrintLimiterEngine
                             ex,
                         "Error al consultar los trabajos de la impresora {PrinterName}.",
                             printerName);
+
+                        // The printer's known jobs stay known, so a failed query does not make
+                        // them new again on the next poll.
+                        currentJobs.UnionWith(
+                            knownJobs.Where(
+                                jobKey => jobKey.StartsWith(printerName + "|", StringComparison.OrdinalIgnoreCase)));
                     }
                 }
 
                 // Keys for jobs no longer in any queue are dropped, so the set does not grow
-                // without bound. If a printer's query throws, its jobs are missing from
-                // currentJobs and are forgotten. They are then treated as new on the next
-                // successful poll.
+                // without bound. A printer whose query threw keeps its jobs, added above.
                 knownJobs.RemoveWhere(
                     jobKey => !currentJobs.Contains(jobKey)
                 );
@@ -282,39 +286,39 @@ public class PrintLimiterEngine
             licenseResult.Payload?.Customer,
             job.JobId);
 
-        UserLimiterProfile priorProfile;
-
-        // This first read only picks the disabled or zero-limit fast paths. The profile is loaded
-        // again under both locks after the page wait, because settings or usage may change during
-        // that wait of up to 15 seconds.
-        using (_storage.AcquireExclusiveLock(stoppingToken))
-        {
-            priorProfile =
-                _storage.LoadUserProfileWithoutLock(userIdentity);
-        }
-
-        if (!priorProfile.Config.IsEnabled)
-        {
-            await HandleDisabledLimiterAsync(
-                job,
-                userIdentity,
-                stoppingToken);
-
-            return;
-        }
-
-        if (priorProfile.Config.MaxPages == 0)
-        {
-            HandleZeroLimit(
-                job,
-                priorProfile.Config,
-                priorProfile.State);
-
-            return;
-        }
-
         try
         {
+            UserLimiterProfile priorProfile;
+
+            // This first read only picks the disabled or zero-limit fast paths. The profile is
+            // loaded again under both locks after the page wait, because settings or usage may
+            // change during that wait of up to 15 seconds.
+            using (_storage.AcquireExclusiveLock(stoppingToken))
+            {
+                priorProfile =
+                    _storage.LoadUserProfileWithoutLock(userIdentity);
+            }
+
+            if (!priorProfile.Config.IsEnabled)
+            {
+                await HandleDisabledLimiterAsync(
+                    job,
+                    userIdentity,
+                    stoppingToken);
+
+                return;
+            }
+
+            if (priorProfile.Config.MaxPages == 0)
+            {
+                HandleZeroLimit(
+                    job,
+                    priorProfile.Config,
+                    priorProfile.State);
+
+                return;
+            }
+
             uint pages =
                 await WaitForStablePageCountAsync(
                     job.PrinterName,
