@@ -207,7 +207,7 @@ namespace CyleVel.Admin
             }
         }
 
-        private void label2_Click(object sender, System.EventArgs e)
+        private void lblUnknownPages_Click(object sender, System.EventArgs e)
         {
         }
 
@@ -404,7 +404,7 @@ namespace CyleVel.Admin
             lblUnknownPages.Size = new System.Drawing.Size(313, 17);
             lblUnknownPages.TabIndex = 4;
             lblUnknownPages.Text = "Si no se puede determinar la cantidad de páginas";
-            lblUnknownPages.Click += label2_Click;
+            lblUnknownPages.Click += lblUnknownPages_Click;
             // 
             // cboResetPeriod
             // 
