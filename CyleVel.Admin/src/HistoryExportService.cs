@@ -87,7 +87,7 @@ internal static class HistoryExportService
             cell.Style.Border.OutsideBorderColor = XLColor.LightGray;
         }
 
-        var currentRow = 10;
+        var currentRow = headerRow + 1;
         foreach (HistoryRecordView record in queryResult.Records)
         {
             // DateTime.MinValue means the date is missing. In Excel the cell is left as empty
@@ -115,7 +115,7 @@ internal static class HistoryExportService
             worksheet.Cell(currentRow, 6).Value = record.Result;
             worksheet.Cell(currentRow, 7).Value = record.Reason;
 
-            IXLRange rowRange = worksheet.Range(currentRow, 1, currentRow, 7);
+            IXLRange rowRange = worksheet.Range(currentRow, 1, currentRow, headers.Length);
             rowRange.Style.Alignment.Vertical = XLAlignmentVerticalValues.Top;
             rowRange.Style.Alignment.WrapText = true;
             rowRange.Style.Border.BottomBorder = XLBorderStyleValues.Hair;
@@ -144,7 +144,7 @@ internal static class HistoryExportService
         // With no records, currentRow - 1 falls below headerRow. In that case the auto-filter
         // range covers only the header row.
         var lastRow = Math.Max(headerRow, currentRow - 1);
-        IXLRange tableRange = worksheet.Range(headerRow, 1, lastRow, 7);
+        IXLRange tableRange = worksheet.Range(headerRow, 1, lastRow, headers.Length);
         tableRange.SetAutoFilter();
         // Freezing through headerRow keeps the title, the criteria and the column headers visible
         // while scrolling.
@@ -221,7 +221,7 @@ internal static class HistoryExportService
         for (var recordIndex = 0; recordIndex < queryResult.Records.Count; recordIndex++)
         {
             HistoryRecordView record = queryResult.Records[recordIndex];
-            string[] values = new string[7];
+            string[] values = new string[PdfColumnWidths.Length];
             values[0] = record.LocalDateTime == DateTime.MinValue
                 ? "(fecha inválida)"
                 : record.LocalDateTime.ToString("dd/MM/yyyy HH:mm:ss");
@@ -232,7 +232,7 @@ internal static class HistoryExportService
             values[5] = record.Result;
             values[6] = record.Reason;
 
-            List<string>[] wrappedColumns = new List<string>[7];
+            List<string>[] wrappedColumns = new List<string>[PdfColumnWidths.Length];
             var maxLines = 1;
             for (var index = 0; index < values.Length; index++)
             {
