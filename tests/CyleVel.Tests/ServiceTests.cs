@@ -18,7 +18,8 @@ public class ServiceTests : SharedStateTest
     private static LimiterStorage NewStorage() => new(NullLogger<LimiterStorage>.Instance);
 
     /// <summary>
-    /// S1, S2 and S4 through GPLService.exe itself, run against the spooler stand-in.
+    /// The service's start, licence gate and user keys through GPLService.exe itself, run against
+    /// the spooler stand-in.
     /// </summary>
     [Fact]
     public void ServiceStartsAndBlocksEveryJobWhileNoLicenceIsValid()
@@ -69,7 +70,7 @@ public class ServiceTests : SharedStateTest
     }
 
     /// <summary>
-    /// S3: what the quota decision rests on behind the licence gate: a due reset clears the
+    /// What the quota decision rests on behind the licence gate: a due reset clears the
     /// counter, the stable page count and the copies (PrintTicket first, DEVMODE otherwise).
     /// </summary>
     [Fact]
