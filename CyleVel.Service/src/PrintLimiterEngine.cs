@@ -1023,7 +1023,7 @@ public class PrintLimiterEngine
         if (XpsPrintTicketReader.TryGetJobCopies(
             jobData,
             out int ticketCopies,
-            out string message))
+            out string sourceEntry))
         {
             ticketCopies = Math.Max(1, ticketCopies);
 
